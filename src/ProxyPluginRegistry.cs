@@ -1,0 +1,11 @@
+namespace CylaLia.Gateway.Plugin
+{
+    using StructureMap;
+
+    public class ProxyPluginRegistry : Registry
+    {
+        public ProxyPluginRegistry()
+        {
+        }
+    }
+}
