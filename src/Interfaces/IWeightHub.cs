@@ -1,0 +1,6 @@
+namespace CylaLia.Gateway.Plugin.Interfaces
+{
+    public interface IWeightHub
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace CylaLia.Gateway.Plugin.Interfaces.Models.Weight
+{
+    public enum ControlInstructions
+    {
+        StartContiniousMode,
+        StopContiniousMode
+    }
+}
