@@ -37,9 +37,6 @@ namespace CylaLia.AppEngine
                 ["owin.RequestBody"] = request.InputStream,
                 ["owin.ResponseHeaders"] = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase),
                 ["server.RemoteIpAddress"] = request.RemoteEndPoint.Address.ToString(),
-                ["server.RemotePort"] = request.RemoteEndPoint.Port.ToString(),
-                ["server.LocalIpAddress"] = request.LocalEndPoint.Address.ToString(),
-                ["server.LocalPort"] = request.LocalEndPoint.Port.ToString(),
                 ["server.IsLocal"] = request.IsLocal
             };
             var body = new ResponseBody(context.Response, environment);
