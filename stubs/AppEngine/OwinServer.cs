@@ -51,6 +51,7 @@ namespace CylaLia.AppEngine
                 }
                 else
                 {
+                    environment["owin.ResponseStatusCode"] = 404; // the end of the pipeline, where no route matched
                     await webApi.Invoke(new OwinContext(environment));
                 }
                 body.Start();
