@@ -26,7 +26,7 @@ namespace CylaLia.AppEngine
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public static HttpListener Start(string url, string pluginPath)
+        public static void Start(string url, string pluginPath)
         {
             var plugin = Assembly.LoadFrom(pluginPath);
             var types = plugin.GetTypes();
@@ -59,7 +59,6 @@ namespace CylaLia.AppEngine
                     var _ = Task.Run(() => OwinServer.Serve(context, webApi));
                 }
             });
-            return listener;
         }
     }
 }
