@@ -56,6 +56,7 @@ namespace CylaLia.Gateway.Plugin.Tests
             Assert.Equal(HttpStatusCode.OK, (await Host.Get("Connect")).StatusCode);
             var devices = JArray.Parse(await Host.Wms.GetStringAsync(Host.Url + "GetDevices"));
             Assert.Contains(devices, d => (string)d["ID"] == "w2");
+            Assert.All(await Task.WhenAll(Host.Get("Connect"), Host.Get("Connect")), r => Assert.Equal(HttpStatusCode.OK, r.StatusCode));
 
             Assert.Equal(HttpStatusCode.OK, (await Host.Wms.PostAsync(Host.Url + "Disconnect", null)).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await Host.Get("GetDevices")).StatusCode);

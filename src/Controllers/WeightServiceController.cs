@@ -17,32 +17,38 @@ namespace CylaLia.Gateway.Plugin.Controllers
         [HttpGet]
         public IHttpActionResult ConnectToHub()
         {
-            DisconnectFromHub();
-            WeightServiceClient client;
-            if (!Clients.ContainsKey(IPAddress))
+            lock (Clients)
             {
-                client = new WeightServiceClient(IPAddress, Request.RequestUri.Port);
-                Clients.Add(IPAddress, client);
-            }
-            else
-            {
-                client = Clients[IPAddress];
-            }
+                DisconnectFromHub();
+                WeightServiceClient client;
+                if (!Clients.ContainsKey(IPAddress))
+                {
+                    client = new WeightServiceClient(IPAddress, Request.RequestUri.Port);
+                    Clients.Add(IPAddress, client);
+                }
+                else
+                {
+                    client = Clients[IPAddress];
+                }
 
-            return Ok();
+                return Ok();
+            }
         }
         [Route("Disconnect")]
         [WeightServiceAuthorize]
         public IHttpActionResult DisconnectFromHub()
         {
-            if (Clients.ContainsKey(IPAddress))
+            lock (Clients)
             {
-                HubConnection.Stop();
-                Clients.Remove(IPAddress);
-                return Ok();
-            }
+                if (Clients.ContainsKey(IPAddress))
+                {
+                    HubConnection.Stop();
+                    Clients.Remove(IPAddress);
+                    return Ok();
+                }
 
-            return NotFound();
+                return NotFound();
+            }
         }
 
         [Route("GetDevices")]
@@ -58,7 +64,7 @@ namespace CylaLia.Gateway.Plugin.Controllers
         [WeightServiceAuthorize]
         public IHttpActionResult GetStableWeight([FromUri]string weightId)
         {
-            Proxy.Invoke("GetWeight", weightId);
+            Proxy.Invoke("GetWeight", weightId).Wait();
             return Ok();
         }
 
@@ -67,11 +73,11 @@ namespace CylaLia.Gateway.Plugin.Controllers
         [WeightServiceAuthorize]
         public IHttpActionResult SendControlInstruction([FromUri]string weightId, [FromUri]ControlInstructions controlInstruction)
         {
-            Proxy.Invoke("SendControlInstruction", weightId, controlInstruction);
+            Proxy.Invoke("SendControlInstruction", weightId, controlInstruction).Wait();
             return Ok();
         }
 
-        private WeightServiceClient Clienet => Clients[IPAddress];
+        private WeightServiceClient Clienet { get { lock (Clients) return Clients[IPAddress]; } }
         public HubConnection HubConnection => Clienet.HubConnection;
         public IHubProxy Proxy => Clienet.Proxy;
         public string IPAddress => Request.GetClientIpAddress();

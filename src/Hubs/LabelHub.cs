@@ -32,22 +32,25 @@ namespace CylaLia.Gateway.Plugin.Hubs
                 Console.WriteLine(@"Before GetDevices [{0}]", counterInstances);
                 logger.Info(@"Before GetDevices [{0}]", counterInstances);
                 var devices = new List<PrinterDefinition>();
-                Parallel.ForEach(LabelHubClients.ToArray(), client =>
+                lock (LabelHubClients)
                 {
-                    try
+                    Parallel.ForEach(LabelHubClients.ToArray(), client =>
                     {
-                        var printerDefinitions = client.Objects;
-                        lock (devices)
+                        try
                         {
-                            devices.AddRange(printerDefinitions);
+                            var printerDefinitions = client.Objects;
+                            lock (devices)
+                            {
+                                devices.AddRange(printerDefinitions);
+                            }
                         }
-                    }
-                    catch (Exception e)
-                    {
-                        logger.Error(e, "GetDevice for client terminated Unexpectly " + client.ConnectionId);
-                    }
+                        catch (Exception e)
+                        {
+                            logger.Error(e, "GetDevice for client terminated Unexpectly " + client.ConnectionId);
+                        }
 
-                });
+                    });
+                }
                 return devices;
             });
 
@@ -58,7 +61,10 @@ namespace CylaLia.Gateway.Plugin.Hubs
         {
             logger.Info("Before GetClientsCount()");
 
-            return LabelHubClients.ToList().Count;
+            lock (LabelHubClients)
+            {
+                return LabelHubClients.ToList().Count;
+            }
         }
 
         public void RegisterDevices(List<PrinterDefinition> devices)
@@ -66,16 +72,19 @@ namespace CylaLia.Gateway.Plugin.Hubs
             Console.WriteLine($"Before RegisterDevices [{counterInstances}]");
             logger.Info($"Before RegisterDevices [{counterInstances}]");
 
-            var connection = LabelHubClients.ToArray().FirstOrDefault(printerHubClient => printerHubClient.ConnectionId == Context.ConnectionId);
-
-            if (connection != null)
+            lock (LabelHubClients)
             {
-                connection.Objects.Clear();
+                var connection = LabelHubClients.ToArray().FirstOrDefault(printerHubClient => printerHubClient.ConnectionId == Context.ConnectionId);
 
-                devices.ForEach(device =>
+                if (connection != null)
                 {
-                    connection.Objects.Add(device);
-                });
+                    connection.Objects.Clear();
+
+                    devices.ForEach(device =>
+                    {
+                        connection.Objects.Add(device);
+                    });
+                }
             }
 
             var join = string.Join(",", devices.Select(k => k.ID));
@@ -88,23 +97,26 @@ namespace CylaLia.Gateway.Plugin.Hubs
             Console.WriteLine("Before Print print id={0}, report={1}, runParameters={2}", printerId, report?.Count, runParameters?.Count);
             logger.Info("Before Print print id={0}, report={1}, runParameters={2}", printerId, report?.Count, runParameters?.Count);
 
-            var client =
-                LabelHubClients.ToList().Where(c => c.Objects.Any(printer => printer.ID == printerId)).FirstOrDefault
-                    ();
-            if (client != null)
+            lock (LabelHubClients)
             {
-                Clients.Client(client.ConnectionId).print(printerId, report, runParameters);
-                Console.WriteLine("After Print print id={0}, report={1}, runParameters={2}", printerId, report?.Count, runParameters?.Count);
+                var client =
+                    LabelHubClients.ToList().Where(c => c.Objects.Any(printer => printer.ID == printerId)).FirstOrDefault
+                        ();
+                if (client != null)
+                {
+                    Clients.Client(client.ConnectionId).print(printerId, report, runParameters);
+                    Console.WriteLine("After Print print id={0}, report={1}, runParameters={2}", printerId, report?.Count, runParameters?.Count);
 
-                logger.Info("After Print print id={0}, report={1}, runParameters={2}", printerId, report?.Count, runParameters?.Count);
+                    logger.Info("After Print print id={0}, report={1}, runParameters={2}", printerId, report?.Count, runParameters?.Count);
 
-                return true;
+                    return true;
+                }
+                Console.WriteLine("After Print client==null False print id={0}, report={1}, runParameters={2}", printerId, report?.Count, runParameters?.Count);
+
+                logger.Info("After Print client==null print False print id={0}, report={1}, runParameters={2}", printerId, report?.Count, runParameters?.Count);
+
+                return false;
             }
-            Console.WriteLine("After Print client==null False print id={0}, report={1}, runParameters={2}", printerId, report?.Count, runParameters?.Count);
-
-            logger.Info("After Print client==null print False print id={0}, report={1}, runParameters={2}", printerId, report?.Count, runParameters?.Count);
-
-            return false;
         }
 
 
@@ -112,29 +124,35 @@ namespace CylaLia.Gateway.Plugin.Hubs
         {
             Console.WriteLine("Before NotifyOfFilesToPrint id={0}, files={1}", printerId, files?.Count);
             logger.Info("Before NotifyOfFilesToPrint id ={0}, files ={1}, runParameters ={2}", printerId, files?.Count);
-            var client = LabelHubClients.ToList().Where(c => c.Objects.Any(printer => printer.ID == printerId)).FirstOrDefault();
-            if (client != null)
+            lock (LabelHubClients)
             {
-                Clients.Client(client.ConnectionId).notifyOfFilesToPrint(printerId, files);
-                Console.WriteLine("After NotifyOfFilesToPrint id={0}, files={1}", printerId, files?.Count);
-                logger.Info("After NotifyOfFilesToPrint id ={0}, files ={1}, runParameters ={2}", printerId, files?.Count);
-                return true;
-            }
+                var client = LabelHubClients.ToList().Where(c => c.Objects.Any(printer => printer.ID == printerId)).FirstOrDefault();
+                if (client != null)
+                {
+                    Clients.Client(client.ConnectionId).notifyOfFilesToPrint(printerId, files);
+                    Console.WriteLine("After NotifyOfFilesToPrint id={0}, files={1}", printerId, files?.Count);
+                    logger.Info("After NotifyOfFilesToPrint id ={0}, files ={1}, runParameters ={2}", printerId, files?.Count);
+                    return true;
+                }
 
-            return false;
+                return false;
+            }
         }
 
         public bool NotifyToPrintPDF(string printerId, string host, string fileName)
         {
-            var client =
-                LabelHubClients.ToList().Where(c => c.Objects.Any(printer => printer.ID == printerId)).FirstOrDefault();
-            if (client != null)
+            lock (LabelHubClients)
             {
-                Clients.Client(client.ConnectionId).notifyToPrintPDF(printerId, host, fileName);
-                return true;
-            }
+                var client =
+                    LabelHubClients.ToList().Where(c => c.Objects.Any(printer => printer.ID == printerId)).FirstOrDefault();
+                if (client != null)
+                {
+                    Clients.Client(client.ConnectionId).notifyToPrintPDF(printerId, host, fileName);
+                    return true;
+                }
 
-            return false;
+                return false;
+            }
         }
 
         public void NotificatifyOfTemplateChanges(List<string> templateIds)
@@ -151,7 +169,10 @@ namespace CylaLia.Gateway.Plugin.Hubs
             Console.WriteLine($"Before OnConnected: {counterInstances,15} connect couter:{connectCounter++,15}");
             logger.Info($"Before OnConnected: {counterInstances,15} connect couter:{connectCounter,15}");
 
-            LabelHubClients.Add(new ProxyClient<PrinterDefinition>(Context.ConnectionId));
+            lock (LabelHubClients)
+            {
+                LabelHubClients.Add(new ProxyClient<PrinterDefinition>(Context.ConnectionId));
+            }
 
             Console.WriteLine($"After OnConnected: {counterInstances,15} connect couter:{connectCounter,15}");
             logger.Info($"After OnConnected: {counterInstances,15} connect couter:{connectCounter,15}");
@@ -166,11 +187,14 @@ namespace CylaLia.Gateway.Plugin.Hubs
             Console.WriteLine("Before OnDisconnected {0,15}, connect couter:{1,15}, {2}", counterInstances, connectCounter--, stopCalled);
             logger.Info("Before OnDisconnected {0,15}, connect couter:{1,15}, {2}", counterInstances, connectCounter, stopCalled);
 
-            var client = LabelHubClients.FirstOrDefault(w => w.ConnectionId == Context.ConnectionId);
-
-            if (client != null)
+            lock (LabelHubClients)
             {
-                LabelHubClients.Remove(client);
+                var client = LabelHubClients.FirstOrDefault(w => w.ConnectionId == Context.ConnectionId);
+
+                if (client != null)
+                {
+                    LabelHubClients.Remove(client);
+                }
             }
 
             Console.WriteLine("After OnDisconnected {0,15}, connect couter:{1,15}, {2} ", counterInstances, connectCounter, stopCalled);
@@ -184,9 +208,12 @@ namespace CylaLia.Gateway.Plugin.Hubs
             Console.WriteLine($"Before OnReconnected {counterInstances}");
             logger.Info($"Before OnReconnected {counterInstances}");
 
-            if (LabelHubClients.All(printerHubClient => printerHubClient.ConnectionId != Context.ConnectionId))
+            lock (LabelHubClients)
             {
-                LabelHubClients.Add(new ProxyClient<PrinterDefinition>(Context.ConnectionId));
+                if (LabelHubClients.All(printerHubClient => printerHubClient.ConnectionId != Context.ConnectionId))
+                {
+                    LabelHubClients.Add(new ProxyClient<PrinterDefinition>(Context.ConnectionId));
+                }
             }
             Console.WriteLine($"After OnReconnected {counterInstances}");
             logger.Info($"After OnReconnected {counterInstances}");

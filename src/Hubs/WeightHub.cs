@@ -22,38 +22,44 @@ namespace CylaLia.Gateway.Plugin.Hubs
 
         public List<WeightDefinition> GetDevices()
         {
-            return WeightHubClients.SelectMany(c => c.Objects).ToList();
+            lock (WeightHubClients)
+            {
+                return WeightHubClients.SelectMany(c => c.Objects).ToList();
+            }
         }
 
         public void RegisterDevices(List<WeightDefinition> devices)
         {
-            var connection = WeightHubClients.FirstOrDefault(weightHubClient => weightHubClient.ConnectionId == Context.ConnectionId);
-            if (connection != null)
+            lock (WeightHubClients)
             {
-                connection.Objects.RemoveAll(o => !devices.Exists(r => r.ID == o.ID));
-
-                devices.ForEach(device =>
+                var connection = WeightHubClients.FirstOrDefault(weightHubClient => weightHubClient.ConnectionId == Context.ConnectionId);
+                if (connection != null)
                 {
-                    var existingDevice = connection.Objects.FirstOrDefault(scale => scale.ID == device.ID);
+                    connection.Objects.RemoveAll(o => !devices.Exists(r => r.ID == o.ID));
 
-                    if (device.SessionLifetime < 60 || device.SessionLifetime > 36000) {
-                        device.SessionLifetime = 15 * 60;
-                    }
+                    devices.ForEach(device =>
+                    {
+                        var existingDevice = connection.Objects.FirstOrDefault(scale => scale.ID == device.ID);
 
-                    if (existingDevice == null)
-                    {
-                        connection.Objects.Add(device);
-                    }
-                    else
-                    {
-                        existingDevice.BarCode = device.BarCode;
-                        existingDevice.Localization = device.Localization;
-                        existingDevice.Name = device.Name;
-                        existingDevice.Range = device.Range;
-                        existingDevice.Tolerance = device.Tolerance;
-                        existingDevice.SessionLifetime = device.SessionLifetime;
-                    }
-                });
+                        if (device.SessionLifetime < 60 || device.SessionLifetime > 36000) {
+                            device.SessionLifetime = 15 * 60;
+                        }
+
+                        if (existingDevice == null)
+                        {
+                            connection.Objects.Add(device);
+                        }
+                        else
+                        {
+                            existingDevice.BarCode = device.BarCode;
+                            existingDevice.Localization = device.Localization;
+                            existingDevice.Name = device.Name;
+                            existingDevice.Range = device.Range;
+                            existingDevice.Tolerance = device.Tolerance;
+                            existingDevice.SessionLifetime = device.SessionLifetime;
+                        }
+                    });
+                }
             }
         }
 
@@ -65,21 +71,24 @@ namespace CylaLia.Gateway.Plugin.Hubs
 
         public void SendWeight(string id, WeightMeasurement measurement)
         {
-            var selectedClient = WeightHubClients.FirstOrDefault(client => client.Objects.Any(weight => weight.ID == id));
-            var selectedWeight = selectedClient?.Objects.FirstOrDefault(w => w.ID==id);
-
-            if (selectedWeight != null)
+            lock (WeightHubClients)
             {
-                var sessionCheckTime = DateTime.Now;
-                selectedWeight.ConnectedClients.Where(connectedClient => connectedClient.SessionExpirationTime <= sessionCheckTime).ToList().ForEach(connection => { selectedWeight.ConnectedClients.Remove(connection); });
-                if (selectedWeight.ConnectedClients.Any())
+                var selectedClient = WeightHubClients.FirstOrDefault(client => client.Objects.Any(weight => weight.ID == id));
+                var selectedWeight = selectedClient?.Objects.FirstOrDefault(w => w.ID==id);
+
+                if (selectedWeight != null)
                 {
-                    Clients.Clients(selectedWeight.ConnectedClientIDs.ToList()).sendWeight(id, measurement);
-                }
-                else
-                {
-                    selectedWeight.InContinousMode = false;
-                    Clients.Client(selectedClient.ConnectionId).sendControlInstruction(selectedWeight.ID, ControlInstructions.StopContiniousMode);
+                    var sessionCheckTime = DateTime.Now;
+                    selectedWeight.ConnectedClients.Where(connectedClient => connectedClient.SessionExpirationTime <= sessionCheckTime).ToList().ForEach(connection => { selectedWeight.ConnectedClients.Remove(connection); });
+                    if (selectedWeight.ConnectedClients.Any())
+                    {
+                        Clients.Clients(selectedWeight.ConnectedClientIDs.ToList()).sendWeight(id, measurement);
+                    }
+                    else
+                    {
+                        selectedWeight.InContinousMode = false;
+                        Clients.Client(selectedClient.ConnectionId).sendControlInstruction(selectedWeight.ID, ControlInstructions.StopContiniousMode);
+                    }
                 }
             }
         }
@@ -91,86 +100,100 @@ namespace CylaLia.Gateway.Plugin.Hubs
 
         public void SendControlInstruction(string id, ControlInstructions controlInstruction)
         {
-            var client = WeightHubClients.FirstOrDefault(c => c.Objects.Any(weight => weight.ID == id));
-            if (client == null) throw new HubException("Weight not found by identifier[" + id + "]");
-            var selectedWeight = client.Objects.FirstOrDefault(weight => weight.ID == id);
-            var requestedClient = selectedWeight.ConnectedClients.FirstOrDefault(c => c.ClientID == Context.ConnectionId);
-            switch (controlInstruction)
+            lock (WeightHubClients)
             {
-                case ControlInstructions.StartContiniousMode:
-                    {
-                        selectedWeight.InContinousMode = true;
-
-                        if (requestedClient == null)
+                var client = WeightHubClients.FirstOrDefault(c => c.Objects.Any(weight => weight.ID == id));
+                if (client == null) throw new HubException("Weight not found by identifier[" + id + "]");
+                var selectedWeight = client.Objects.FirstOrDefault(weight => weight.ID == id);
+                var requestedClient = selectedWeight.ConnectedClients.FirstOrDefault(c => c.ClientID == Context.ConnectionId);
+                switch (controlInstruction)
+                {
+                    case ControlInstructions.StartContiniousMode:
                         {
+                            selectedWeight.InContinousMode = true;
 
-                            selectedWeight.ConnectClient(Context.ConnectionId, selectedWeight.SessionLifetime);
+                            if (requestedClient == null)
+                            {
+
+                                selectedWeight.ConnectClient(Context.ConnectionId, selectedWeight.SessionLifetime);
+                            }
+                            else
+                            {
+                                requestedClient.LastOperation = DateTime.Now;
+
+                            }
+
+                            break;
                         }
-                        else
+                    case ControlInstructions.StopContiniousMode:
                         {
-                            requestedClient.LastOperation = DateTime.Now;
+                            if (requestedClient != null)
+                            {
+                                selectedWeight.ConnectedClients.Remove(requestedClient);
+                            }
 
+                            if (selectedWeight.ConnectedClients.Any())
+                            {
+                                return;
+                            }
+                            selectedWeight.InContinousMode = false;
+                            break;
                         }
-
-                        break;
-                    }
-                case ControlInstructions.StopContiniousMode:
-                    {
-                        selectedWeight.InContinousMode = false;
-
-                        if (requestedClient != null)
-                        {
-                            selectedWeight.ConnectedClients.Remove(requestedClient);
-                        }
-
-                        if (selectedWeight.ConnectedClients.Any())
-                        {
-                            return;
-                        }
-                        break;
-                    }
+                }
+                Clients.Client(client.ConnectionId).sendControlInstruction(id, controlInstruction);
             }
-            Clients.Client(client.ConnectionId).sendControlInstruction(id, controlInstruction);
         }
 
         string GetUserByid(string id)
         {
-            var client = WeightHubClients.FirstOrDefault(c => c.Objects.Any(weight => weight.ID == id));
-            if (client != null)
+            lock (WeightHubClients)
             {
-                return client.ConnectionId;
-            }
-            else
-            {
-                throw new HubException("Weight not found by identifier[" + id + "]");
+                var client = WeightHubClients.FirstOrDefault(c => c.Objects.Any(weight => weight.ID == id));
+                if (client != null)
+                {
+                    return client.ConnectionId;
+                }
+                else
+                {
+                    throw new HubException("Weight not found by identifier[" + id + "]");
+                }
             }
         }
 
         public override Task OnConnected()
         {
-            WeightHubClients.Add(new ProxyClient<WeightDefinition>(Context.ConnectionId));
+            lock (WeightHubClients)
+            {
+                WeightHubClients.Add(new ProxyClient<WeightDefinition>(Context.ConnectionId));
+            }
             return base.OnConnected();
         }
 
         public override Task OnDisconnected(bool stopCalled)
         {
-            var connection = WeightHubClients.FirstOrDefault(w => w.ConnectionId == Context.ConnectionId);
-            if (connection != null)
+            lock (WeightHubClients)
             {
-                if (connection.Objects != null)
+                var connection = WeightHubClients.FirstOrDefault(w => w.ConnectionId == Context.ConnectionId);
+                if (connection != null)
                 {
-                    WeightHubClients.SelectMany(client => client.Objects.Where(obj => obj.ConnectedClientIDs.Any(clientIDs => clientIDs == connection.ConnectionId)).Select(obj => obj.ID))?.ToList().ForEach(weight => SendControlInstruction(weight, ControlInstructions.StopContiniousMode));
+                    if (connection.Objects != null)
+                    {
+                        WeightHubClients.SelectMany(client => client.Objects.Where(obj => obj.ConnectedClientIDs.Any(clientIDs => clientIDs == connection.ConnectionId)).Select(obj => obj.ID))?.ToList().ForEach(weight => SendControlInstruction(weight, ControlInstructions.StopContiniousMode));
+                    }
+                    WeightHubClients.Remove(connection);
                 }
-                WeightHubClients.Remove(connection);
             }
             return base.OnDisconnected(stopCalled);
         }
 
         public override Task OnReconnected()
         {
-            if (WeightHubClients.All(weightHubClient => weightHubClient.ConnectionId != Context.ConnectionId))
+            lock (WeightHubClients)
             {
-                WeightHubClients.Add(new ProxyClient<WeightDefinition>(Context.ConnectionId));
+                if (WeightHubClients.All(weightHubClient => weightHubClient.ConnectionId != Context.ConnectionId))
+                {
+                    WeightHubClients.Add(new ProxyClient<WeightDefinition>(Context.ConnectionId));
+                }
             }
             return base.OnReconnected();
         }

@@ -13,10 +13,13 @@ namespace CylaLia.Gateway.Plugin.Security
         public override void OnAuthorization(HttpActionContext actionContext)
         {
             string clientIpAddress = actionContext.Request.GetClientIpAddress();
-            if (string.IsNullOrWhiteSpace(clientIpAddress) ||
-                WeightServiceController.Clients == null || !WeightServiceController.Clients.ContainsKey(clientIpAddress))
+            lock (WeightServiceController.Clients)
             {
-                actionContext.Response = new HttpResponseMessage(HttpStatusCode.Unauthorized);
+                if (string.IsNullOrWhiteSpace(clientIpAddress) ||
+                    WeightServiceController.Clients == null || !WeightServiceController.Clients.ContainsKey(clientIpAddress))
+                {
+                    actionContext.Response = new HttpResponseMessage(HttpStatusCode.Unauthorized);
+                }
             }
         }
     }

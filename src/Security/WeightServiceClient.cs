@@ -24,6 +24,11 @@ namespace CylaLia.Gateway.Plugin.Security
                     ($"http://localhost:{port}/");
             _proxy = _hubConnection.CreateHubProxy("WeightHub");
 
+            _queue = new MessageQueue($"FormatName:Direct=TCP:{msmqIp}\\private$\\WMSWeightScale")
+            {
+                Formatter = new XmlMessageFormatter(new System.Type[] { typeof(string) })
+            };
+
             //SignalR
             _proxy.On<string, WeightMeasurement>("sendWeight", (id, measurement) =>
             {
@@ -45,12 +50,6 @@ namespace CylaLia.Gateway.Plugin.Security
             });
 
             _hubConnection.Start().Wait();
-
-            _queue = new MessageQueue($"FormatName:Direct=TCP:{msmqIp}\\private$\\WMSWeightScale")
-            {
-                Formatter = new XmlMessageFormatter(new System.Type[] { typeof(string) })
-            };
-
         }
 
 
