@@ -55,8 +55,7 @@ namespace CylaLia.Gateway.Plugin.Controllers
         [WeightServiceAuthorize]
         public List<WeightDefinition> GetDevices()
         {
-            var result = Proxy.Invoke<List<WeightDefinition>>("GetDevices");
-            return result.Result;
+            return Proxy.Invoke<List<WeightDefinition>>("GetDevices").Result;
         }
 
 
@@ -77,9 +76,9 @@ namespace CylaLia.Gateway.Plugin.Controllers
             return Ok();
         }
 
-        private WeightServiceClient Clienet { get { lock (Clients) return Clients[IPAddress]; } }
-        public HubConnection HubConnection => Clienet.HubConnection;
-        public IHubProxy Proxy => Clienet.Proxy;
+        private WeightServiceClient Client { get { lock (Clients) return Clients[IPAddress]; } }
+        public HubConnection HubConnection => Client.HubConnection;
+        public IHubProxy Proxy => Client.Proxy;
         public string IPAddress => Request.GetClientIpAddress();
     }
 }

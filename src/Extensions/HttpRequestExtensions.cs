@@ -11,19 +11,19 @@ namespace CylaLia.Gateway.Plugin.Extensions
         private const string RemoteEndpointMessage = "System.ServiceModel.Channels.RemoteEndpointMessageProperty";
         private const string OwinContext = "MS_OwinContext";
 
-        public static string GetClientIpAddress(this HttpRequest Request)
+        public static string GetClientIpAddress(this HttpRequest request)
         {
-            if (Request.Headers["CF-CONNECTING-IP"] != null)
+            if (request.Headers["CF-CONNECTING-IP"] != null)
             {
-                return Request.Headers["CF-CONNECTING-IP"];
+                return request.Headers["CF-CONNECTING-IP"];
             }
 
-            if (Request.ServerVariables["HTTP_X_FORWARDED_FOR"] != null)
+            if (request.ServerVariables["HTTP_X_FORWARDED_FOR"] != null)
             {
-                return Request.ServerVariables["HTTP_X_FORWARDED_FOR"];
+                return request.ServerVariables["HTTP_X_FORWARDED_FOR"];
             }
 
-            return Request.UserHostAddress;
+            return request.UserHostAddress;
         }
 
         public static string GetClientIpAddress(this HttpRequestMessage request)
@@ -33,7 +33,7 @@ namespace CylaLia.Gateway.Plugin.Extensions
                 dynamic remoteEndpoint = request.Properties[RemoteEndpointMessage];
                 if (remoteEndpoint != null)
                 {
-                    return remoteEndpoint.Address == "::1" ? GetLocalIPAdress() : remoteEndpoint.Address;
+                    return remoteEndpoint.Address == "::1" ? GetLocalIPAddress() : remoteEndpoint.Address;
                 }
             }
 
@@ -43,14 +43,14 @@ namespace CylaLia.Gateway.Plugin.Extensions
                 if (owinContext != null)
                 {
 
-                    return owinContext.Request.RemoteIpAddress == "::1" ? GetLocalIPAdress() : owinContext.Request.RemoteIpAddress;
+                    return owinContext.Request.RemoteIpAddress == "::1" ? GetLocalIPAddress() : owinContext.Request.RemoteIpAddress;
                 }
             }
 
             return null;
         }
 
-        private static string GetLocalIPAdress()
+        private static string GetLocalIPAddress()
         {
             foreach (IPAddress ip in Dns.GetHostEntry(Dns.GetHostName()).AddressList)
             {
