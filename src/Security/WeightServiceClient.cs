@@ -18,10 +18,7 @@ namespace CylaLia.Gateway.Plugin.Security
 
         public WeightServiceClient(string msmqIp, int port)
         {
-            _hubConnection =
-                new
-                    HubConnection
-                    ($"http://localhost:{port}/");
+            _hubConnection = new HubConnection($"http://localhost:{port}/");
             _proxy = _hubConnection.CreateHubProxy("WeightHub");
 
             _queue = new MessageQueue($"FormatName:Direct=TCP:{msmqIp}\\private$\\WMSWeightScale")
