@@ -65,7 +65,7 @@ namespace CylaLia.Gateway.Plugin.Hubs
 
         public void GetWeight(string id)
         {
-            var clientId = GetUserByid(id);
+            var clientId = GetClientIdByWeightId(id);
             Clients.Client(clientId).getWeight(id,Context.ConnectionId);
         }
 
@@ -95,7 +95,7 @@ namespace CylaLia.Gateway.Plugin.Hubs
 
         public void SendStableWeight(string id,string clientID, WeightMeasurement measurement)
         {
-                Clients.Client(clientID).sendStableWeight(id, measurement);
+            Clients.Client(clientID).sendStableWeight(id, measurement);
         }
 
         public void SendControlInstruction(string id, ControlInstructions controlInstruction)
@@ -144,7 +144,7 @@ namespace CylaLia.Gateway.Plugin.Hubs
             }
         }
 
-        string GetUserByid(string id)
+        string GetClientIdByWeightId(string id)
         {
             lock (WeightHubClients)
             {
@@ -178,7 +178,7 @@ namespace CylaLia.Gateway.Plugin.Hubs
                 {
                     if (connection.Objects != null)
                     {
-                        WeightHubClients.SelectMany(client => client.Objects.Where(obj => obj.ConnectedClientIDs.Any(clientIDs => clientIDs == connection.ConnectionId)).Select(obj => obj.ID))?.ToList().ForEach(weight => SendControlInstruction(weight, ControlInstructions.StopContiniousMode));
+                        WeightHubClients.SelectMany(client => client.Objects.Where(obj => obj.ConnectedClientIDs.Any(clientIDs => clientIDs == connection.ConnectionId)).Select(obj => obj.ID)).ToList().ForEach(weight => SendControlInstruction(weight, ControlInstructions.StopContiniousMode));
                     }
                     WeightHubClients.Remove(connection);
                 }
