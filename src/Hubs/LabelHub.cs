@@ -12,7 +12,7 @@ namespace CylaLia.Gateway.Plugin.Hubs
     [HubName("LabelHub")]
     public class LabelHub : Hub
     {
-        private static Logger logger = NLog.LogManager.GetLogger("AppEngine");
+        private static Logger logger = LogManager.GetLogger("AppEngine");
         public static int counterInstances = 0;
         public static int connectCounter = 0;
 
@@ -99,9 +99,7 @@ namespace CylaLia.Gateway.Plugin.Hubs
 
             lock (LabelHubClients)
             {
-                var client =
-                    LabelHubClients.ToList().Where(c => c.Objects.Any(printer => printer.ID == printerId)).FirstOrDefault
-                        ();
+                var client = LabelHubClients.ToList().Where(c => c.Objects.Any(printer => printer.ID == printerId)).FirstOrDefault();
                 if (client != null)
                 {
                     Clients.Client(client.ConnectionId).print(printerId, report, runParameters);
@@ -143,8 +141,7 @@ namespace CylaLia.Gateway.Plugin.Hubs
         {
             lock (LabelHubClients)
             {
-                var client =
-                    LabelHubClients.ToList().Where(c => c.Objects.Any(printer => printer.ID == printerId)).FirstOrDefault();
+                var client = LabelHubClients.ToList().Where(c => c.Objects.Any(printer => printer.ID == printerId)).FirstOrDefault();
                 if (client != null)
                 {
                     Clients.Client(client.ConnectionId).notifyToPrintPDF(printerId, host, fileName);
